@@ -1,0 +1,10 @@
+namespace RalraVel.Data
+{
+  public enum WSDDEprStav
+  {
+    CekaNaPdf,
+    Podepsat,
+    Podepsano,
+    Zruseno
+  }
+}

@@ -1,0 +1,77 @@
+namespace WSDDProtocolHandler
+{
+  using System;
+  using System.Collections.Generic;
+  using System.Linq;
+  using System.Xml.Serialization;
+
+  public class Config
+  {
+    public string DocStore { get; set; }
+    public List<UsrConfig> UzivCfg { get; set; }
+
+    public Config()
+    {
+      UzivCfg = new List<UsrConfig>();
+    }
+
+    public UsrConfig AUConfig()
+    {
+      string au = System.Environment.UserName;
+
+      UsrConfig c = this.UzivCfg.FirstOrDefault(c2 => c2.WinUziv.Equals(au, StringComparison.InvariantCultureIgnoreCase));
+
+      if (c == null)
+      {
+        c = new UsrConfig();
+        c.WinUziv = au;
+        UzivCfg.Add(c);
+      }
+
+      return c;
+    }
+
+    public void Save()
+    {
+      string dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+      dir = System.IO.Path.Combine(dir, "config.xml");
+
+      XmlSerializer ser = new XmlSerializer(typeof(Config));
+      using (var str = System.IO.File.Create(dir))
+      {
+        ser.Serialize(str, this);
+      }
+    }
+
+    public static Config Load()
+    {
+      Config c;
+      string dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+      dir = System.IO.Path.Combine(dir, "config.xml");
+
+      if (System.IO.File.Exists(dir))
+      {
+        XmlSerializer ser = new XmlSerializer(typeof(Config));
+        using (var str = System.IO.File.OpenRead(dir))
+        {
+          c = ser.Deserialize(str) as Config;
+        }
+      }
+      else c = new Config();
+
+      return c;
+    }
+  }
+
+  public class UsrConfig
+  {
+    public string WinUziv { get; set; }
+
+    public string CertFakt { get; set; }
+
+    public string CertPdf { get; set; }
+
+    public UsrConfig()
+    { }
+  }
+}
