@@ -15,7 +15,6 @@ using System.Threading;
 using RalraVel;
 using RalraVel.Data;
 using RalraVel.Tools;
-using RalraVel.DocIO;
 
 namespace WSDDProtocolHandler
 {

@@ -8,7 +8,6 @@ using System.Xml;
 using RalraVel;
 using RalraVel.Data;
 using RalraVel.Tools;
-using RalraVel.DocIO;
 using System.Windows.Forms;
 
 namespace WSDDProtocolHandler

@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Configuration;
 using RalraVel.Data;
+using RalraVel.Tools;
 using RalraVel;
 using System.Windows.Forms;
 using System.Reflection;

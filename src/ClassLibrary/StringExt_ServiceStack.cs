@@ -1,3 +1,4 @@
+using ServiceStack;
 using ServiceStack.Text;
 using System;
 using System.Text;
