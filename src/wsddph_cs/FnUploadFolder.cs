@@ -237,7 +237,7 @@ namespace WSDDProtocolHandler
 
         var slozka = System.IO.Path.GetDirectoryName(fi.FullName);
         slozka = slozka.Substring(vybDir.Length);
-        if (slozka.StartsWith("\\"))
+        if (slozka.StartsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
           slozka = slozka.Substring(1);
 
         soubory.Add(new WsddUfSeznamReq.Soubor() { Slozka = slozka, NazevPrip = fi.Name, Size = fi.Length });
