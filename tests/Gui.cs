@@ -17,8 +17,12 @@ namespace Tests
   /// <summary>Spouští Program.Main jako uživatel (vlákno STA) a obsluhuje jeho okna.</summary>
   public static class Gui
   {
+    /// <summary>Okna z dřívějších běhů (jejich vlákno už okna neobsluhuje).</summary>
+    private static readonly HashSet<Form> stara = new HashSet<Form>();
+
     public static Thread Spust(params string[] args)
     {
+      stara.UnionWith(Application.OpenForms.Cast<Form>());
       var main = typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
       var t = new Thread(() => main.Invoke(null, new object[] { args }));
       t.SetApartmentState(ApartmentState.STA);
@@ -41,7 +45,7 @@ namespace Tests
         List<Form> okna;
         try { okna = Application.OpenForms.Cast<Form>().ToList(); }
         catch (InvalidOperationException) { okna = new List<Form>(); }
-        var f = okna.OfType<T>().FirstOrDefault(o => !o.IsDisposed && o.IsHandleCreated && o.Visible && (podminka == null || Na(o, () => podminka(o))));
+        var f = okna.OfType<T>().FirstOrDefault(o => !stara.Contains(o) && !o.IsDisposed && o.IsHandleCreated && o.Visible && (podminka == null || Na(o, () => podminka(o))));
         if (f != null) return f;
         Thread.Sleep(100);
       }

@@ -117,9 +117,16 @@ namespace WsddServer
         ctx.Response.StatusCode = 500;
         odpoved = System.Text.Encoding.UTF8.GetBytes(ex.Message);
       }
-      ctx.Response.ContentLength64 = odpoved.Length;
-      ctx.Response.OutputStream.Write(odpoved, 0, odpoved.Length);
-      ctx.Response.Close();
+      try
+      {
+        ctx.Response.ContentLength64 = odpoved.Length;
+        ctx.Response.OutputStream.Write(odpoved, 0, odpoved.Length);
+        ctx.Response.Close();
+      }
+      catch (Exception ex) when (ex is ObjectDisposedException || ex is HttpListenerException || ex is IOException)
+      {
+        Console.WriteLine("Klient odpověď nepřevzal: " + ex.Message);
+      }
     }
 
     private void Zapis(string text)
