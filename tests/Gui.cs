@@ -33,7 +33,7 @@ namespace Tests
 
     public static void Dokonci(Thread t)
     {
-      Assert.True(t.Join(60000), "Program neskončil.");
+      Assert.True(t.Join(60000), "Program neskončil, otevřená okna: " + string.Join(", ", Application.OpenForms.Cast<Form>().Where(f => !stara.Contains(f)).Select(f => f.GetType().Name + " " + f.Text + (f is wEx ? Texty(f) : ""))));
     }
 
     /// <summary>Počká na zobrazené okno typu T (a splněnou podmínku).</summary>

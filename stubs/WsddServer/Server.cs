@@ -419,13 +419,13 @@ namespace WsddServer
       {
         sl.IdUpload = id++;
         if (Directory.Exists(Cesta(sl.Nazev)))
-          kReseni.Add(new CopyMoveIssue() { IdUpload = sl.IdUpload, Text = "Složka " + sl.Nazev + " v cíli již je.", Moznosti = MoznostiSlozky });
+          kReseni.Add(new CopyMoveIssue() { IdUpload = sl.IdUpload, Text = "Složka " + sl.Nazev.Replace('\\', '/').Trim('/') + " v cíli již je.", Moznosti = MoznostiSlozky });
       }
       foreach (var so in r.Soubory)
       {
         so.IdUpload = id++;
         if (File.Exists(Cesta(so.Slozka, so.NazevPrip)))
-          kReseni.Add(new CopyMoveIssue() { IdUpload = so.IdUpload, Text = "Dokument " + Path.Combine(so.Slozka, so.NazevPrip) + " v cíli již je.", Moznosti = MoznostiSouboru });
+          kReseni.Add(new CopyMoveIssue() { IdUpload = so.IdUpload, Text = "Dokument " + Path.Combine(so.Slozka, so.NazevPrip).Replace('\\', '/') + " v cíli již je.", Moznosti = MoznostiSouboru });
       }
       resp.KReseni = kReseni.ToArray();
       resp.Slozky = r.Slozky;
