@@ -86,6 +86,7 @@ namespace WSDDProtocolHandler {
 					}
 
 
+					docNcstStr = conf.DocStore;
 					if (!string.IsNullOrEmpty(docNcstStr)) DirectDocStore = new MySqlDocStore(docNcstStr);
 
 					string cinost = args[0];

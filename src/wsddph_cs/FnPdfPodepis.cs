@@ -179,6 +179,7 @@ namespace WSDDProtocolHandler
             else
             {
                 byte[] signedData = null;
+                string signedHash = "";
                 using (var ms = new MemoryStream())
                 {
                     PdfStamper stamper = PdfStamper.CreateSignature(reader, ms, '\0');
@@ -220,6 +221,11 @@ namespace WSDDProtocolHandler
                     });
 
                     signedData = Program.MaDirectDocStore ? null : ms.ToArray();
+                    if (Program.MaDirectDocStore)
+                    {
+                        Program.DirectDocStore.UlozDocStore(stazeniResp.IdDocStore, ms.ToArray());
+                        signedHash = RalraVel.Data.Doc.VerzeDokHash.VratStringHash(ms.ToArray());
+                    }
                 }
 
                 gui.Proved(() =>
@@ -228,7 +234,7 @@ namespace WSDDProtocolHandler
                   this.wProgr.Show(this.gui.Window);
                 });
 
-                var vracenireq = new WSDDPodepsanoReq(pars.Login, pars.UdDaId, signedData, "");
+                var vracenireq = new WSDDPodepsanoReq(pars.Login, pars.UdDaId, signedData, signedHash);
                 var vraceniCom = new HttpCom();
                 vraceniCom.RequestBegin += () =>
                 {

@@ -182,20 +182,22 @@ namespace WsddServer
           Zapis("Nezmenil " + r.Login + " " + r.UdalostDAId);
           return new WSDDNezmenilResp();
         case WSDDVracenoReq r:
+          if (docStore != null) NactiZDocStore(r.UdalostDAId);
           Zapis("Vraceno " + r.Login + " " + r.UdalostDAId);
           return new WSDDVracenoResp();
         case WSDDVraceniReq r:
           {
             var resp = new WSDDVraceniResp();
             if (Dokument(r.UdalostDAId, resp))
-              Zapis("Vraceni " + r.Login + " " + r.UdalostDAId + " verze " + NovaVerze(r.UdalostDAId, r.Login, r.MaDirectDocStore, r.Dokument, r.DocHash));
+              Zapis("Vraceni " + r.Login + " " + r.UdalostDAId + " verze " + NovaVerze(r.UdalostDAId, r.Login, r.MaDirectDocStore ? null : r.Dokument, r.DocHash));
             return resp;
           }
         case WSDDPodepsanoReq r:
           {
             var resp = new WSDDPodepsanoResp();
-            if (Dokument(r.UdalostDAId, resp))
-              Zapis("Podepsano " + r.Login + " " + r.UdalostDAId + " verze " + NovaVerze(r.UdalostDAId, r.Login, r.Dokument == null, r.Dokument, r.DocHash));
+            if (!Dokument(r.UdalostDAId, resp)) return resp;
+            Zapis("Podepsano " + r.Login + " " + r.UdalostDAId + " verze " + NovaVerze(r.UdalostDAId, r.Login, r.Dokument, r.DocHash) + " hash " + r.DocHash);
+            if (r.Dokument == null) NactiZDocStore(r.UdalostDAId);
             return resp;
           }
         case WSDDVratHashReq r:
@@ -333,18 +335,27 @@ namespace WsddServer
       vysledek(int.Parse(Stav(dir)[0]), maDirectDocStore ? null : doc, Path.GetFileNameWithoutExtension(soubor), Path.GetExtension(soubor).TrimStart('.'), maDirectDocStore ? 1000 + udDaId : 0);
     }
 
-    /// <summary>Uloží vrácenou verzi (starou přesune do verze/), vrací číslo nové verze.</summary>
-    private int NovaVerze(int udDaId, string login, bool zDocStore, byte[] doc, string hash)
+    /// <summary>Uloží vrácenou verzi (starou přesune do verze/), vrací číslo nové verze. Bez dokumentu (DocStore) platí hash klienta
+    /// a obsah se převezme z DocStore, až ho tam klient uloží (<see cref="NactiZDocStore"/>).</summary>
+    private int NovaVerze(int udDaId, string login, byte[] doc, string hash)
     {
       var dir = DokumentDir(udDaId);
       var soubor = DokumentSoubor(dir);
       int verze = int.Parse(Stav(dir)[0]);
       Directory.CreateDirectory(Path.Combine(dir, "verze"));
       File.Copy(soubor, Path.Combine(dir, "verze", verze + Path.GetExtension(soubor)), true);
-      File.WriteAllBytes(soubor, zDocStore ? VratDocStore(1000 + udDaId) : doc);
+      if (doc != null) File.WriteAllBytes(soubor, doc);
       verze++;
-      File.WriteAllText(Path.Combine(dir, "stav.txt"), string.Join(";", verze, login, zDocStore ? hash : ""));
+      File.WriteAllText(Path.Combine(dir, "stav.txt"), string.Join(";", verze, login, doc == null ? hash : ""));
       return verze;
+    }
+
+    /// <summary>Verzi vrácenou přes DocStore (stav s hashem klienta) zapíše z DocStore do souboru dokumentu.</summary>
+    private void NactiZDocStore(int udDaId)
+    {
+      var dir = DokumentDir(udDaId);
+      if (Stav(dir)[2] != "")
+        File.WriteAllBytes(DokumentSoubor(dir), VratDocStore(1000 + udDaId));
     }
 
     /// <summary>Hodnoty ze souboru hodnoty.txt: "[Skupina]", "Název=text", "Název=@obrazek.png" (obrázek ve složce dokumentu).</summary>
