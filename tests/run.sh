@@ -12,4 +12,4 @@ if ! certmgr -list -c My 2>/dev/null | grep -q "CN=WSDD Test"; then
   certmgr -importKey -c -p wsdd My "$d/c.pfx"
   certmgr -add -c My "$d/c.cer"
 fi
-xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/Tests.dll "$@"
+xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/Tests.dll -noshadow "$@"
