@@ -23,6 +23,7 @@ namespace WSDDProtocolHandler
       var btOk = new Button() { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(430, 225), Size = new Size(80, 25) };
       AcceptButton = btOk;
       Controls.AddRange(new Control[] { tbChyba, btOk });
+      ActiveControl = btOk;
     }
 
     public static void ShowDialog(IWin32Window owner, Exception ex)
