@@ -20,6 +20,26 @@ namespace Tests
     /// <summary>Okna z dřívějších běhů (jejich vlákno už okna neobsluhuje).</summary>
     private static readonly HashSet<Form> stara = new HashSet<Form>();
 
+    /// <summary>
+    /// Mono posílá WindowsFormsSynchronizationContext.Post přes jediný prvek, vytvořený vláknem, které třídu použije první.
+    /// V programu je to jeho vlákno gui; testy spouštějí Program.Main na novém vlákně pokaždé, a tak prvek vytvoří vlákno,
+    /// které běží celou dobu testů (jinak by HttpWebRequest volaný z vlákna, kde vznikl formulář, čekal navždy).
+    /// </summary>
+    static Gui()
+    {
+      var pripraveno = new ManualResetEvent(false);
+      var t = new Thread(() =>
+      {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        pripraveno.Set();
+        Application.Run();
+      });
+      t.SetApartmentState(ApartmentState.STA);
+      t.IsBackground = true;
+      t.Start();
+      pripraveno.WaitOne();
+    }
+
     public static Thread Spust(params string[] args)
     {
       stara.UnionWith(Application.OpenForms.Cast<Form>());
