@@ -223,8 +223,9 @@ namespace WSDDProtocolHandler
                     signedData = Program.MaDirectDocStore ? null : ms.ToArray();
                     if (Program.MaDirectDocStore)
                     {
-                        Program.DirectDocStore.UlozDocStore(stazeniResp.IdDocStore, ms.ToArray());
-                        signedHash = RalraVel.Data.Doc.VerzeDokHash.VratStringHash(ms.ToArray());
+                        var podepsano = ms.ToArray();
+                        Program.DirectDocStore.UlozDocStore(stazeniResp.IdDocStore, podepsano);
+                        signedHash = RalraVel.Data.Doc.VerzeDokHash.VratStringHash(podepsano);
                     }
                 }
 

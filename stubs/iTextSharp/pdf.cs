@@ -105,9 +105,7 @@ namespace iTextSharp.text.pdf
     public enum RenderingMode
     {
       DESCRIPTION,
-      NAME_AND_DESCRIPTION,
-      GRAPHIC_AND_DESCRIPTION,
-      GRAPHIC
+      NAME_AND_DESCRIPTION
     }
 
     internal PdfStamper Stamper { get; private set; }

@@ -18,8 +18,7 @@ namespace iTextSharp.text.pdf.security
 {
   public enum CryptoStandard
   {
-    CMS,
-    CADES
+    CMS
   }
 
   public interface IExternalSignature
