@@ -86,7 +86,8 @@ namespace WSDDProtocolHandler
                 int pocetHot = respVratsk.Podani.Where(p => p.Stav == WSDDEprStav.Podepsano || p.Stav == WSDDEprStav.Zruseno).Count();
                 foreach (WSDDEprRadek pod in respVratsk.Podani.Where(p => p.Stav == WSDDEprStav.Podepsat))
                 {
-                    PodepisJednoPodani(pod, stazeniCom, cert);
+                    if (!PodepisJednoPodani(pod, stazeniCom, cert))
+                        return; // Uživatel zrušil přijímání epr.
                     pocetHot++;
                 }
                 if (pocetCelk <= pocetHot)
@@ -132,7 +133,7 @@ namespace WSDDProtocolHandler
             }
         }
 
-        private void PodepisJednoPodani(WSDDEprRadek pod, RalraVel.Tools.HttpCom stazeniCom, X509Certificate2 cert)
+        private bool PodepisJednoPodani(WSDDEprRadek pod, RalraVel.Tools.HttpCom stazeniCom, X509Certificate2 cert)
         {
             // Feedback a aktualizace progresu
             gui.ShowBalloon("Podepisování EPR", String.Format("{0} {1}", pod.CisloSpisu, pod.NazevSpisu), 3000);
@@ -150,7 +151,7 @@ namespace WSDDProtocolHandler
             catch (HttpComCanceledException)
             {
                 // Uživatel zrušil přijímání epr.
-                return;
+                return false;
             }
             catch (HttpComInvalidResponse ex)
             {
@@ -214,7 +215,7 @@ namespace WSDDProtocolHandler
             catch (HttpComCanceledException)
             {
                 // Uživatel zrušil příjem.
-                return;
+                return false;
             }
             catch (HttpComInvalidResponse ex)
             {
@@ -233,6 +234,7 @@ namespace WSDDProtocolHandler
                 throw new ApplicationException(msg);
             }
             // Hotovo
+            return true;
         }
     }
 }

@@ -67,7 +67,7 @@ namespace WSDDProtocolHandler {
 				gui.Proved(() => {
 					wProgr.Close();
 				});
-				string msg = StringExt.Fmt("Při stahování dokumentu {0} (udda:{1}) přišla ze serveru neplatná odpověď.", pars.DocNamePrip, pars.UdDaId, ex.ResponseText);
+				string msg = StringExt.Fmt("Při stahování dokumentu {0} (udda:{1}) přišla ze serveru neplatná odpověď: {2}", pars.DocNamePrip, pars.UdDaId, ex.ResponseText);
 				throw new ApplicationException(msg, ex);
 			} catch (Exception ex) {
 				gui.Proved(() => {
@@ -106,6 +106,13 @@ namespace WSDDProtocolHandler {
 
 
 			string naStahuCestaFile = Path.Combine(naStahuCestaDir, Path.ChangeExtension(stazeniResp.Nazev, stazeniResp.Pripona));
+			if (Program.JeSpustitelny(naStahuCestaFile)) {
+				gui.Proved(() => {
+					wProgr.Close();
+					if (wZn != null) wZn.Close();
+				});
+				throw new ApplicationException(StringExt.Fmt("Dokument {0} (udda:{1}) je spustitelný soubor, komunikátor ho neotevře.", pars.DocNamePrip, pars.UdDaId));
+			}
 			File.WriteAllBytes(naStahuCestaFile, stazeniResp.Dokument);
 			var datumStazeny = File.GetLastWriteTime(naStahuCestaFile);
 			var hashStazeny = VerzeDokHash.VratStringHash(stazeniResp.Dokument);
@@ -225,13 +232,20 @@ namespace WSDDProtocolHandler {
 						gui.Proved(() => {
 							wProgr.Close();
 						});
-						string msg = StringExt.Fmt("Při vracení dokumentu {0} (udda:{1}) přišla ze serveru neplatná odpověď.", pars.DocNamePrip, pars.UdDaId, ex.ResponseText);
+						string msg = StringExt.Fmt("Při vracení dokumentu {0} (udda:{1}) přišla ze serveru neplatná odpověď: {2}", pars.DocNamePrip, pars.UdDaId, ex.ResponseText);
 						throw new ApplicationException(msg, ex);
 					} catch (Exception ex) {
 						gui.Proved(() => {
 							wProgr.Close();
 						});
 						throw ex;
+					}
+
+					if (!String.IsNullOrEmpty(vraceniResp.Err)) {
+						gui.Proved(() => {
+							wProgr.Close();
+						});
+						throw new ApplicationException(vraceniResp.Err);
 					}
 
 					gui.Proved(() => {

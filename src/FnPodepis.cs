@@ -181,6 +181,7 @@ namespace WSDDProtocolHandler
             {
                 gui.Proved(new Action(() =>
                 {
+                    wProgr.Close();
                     MessageBox.Show(gui.Window, "Faktura je již podepsaná.", "Podpis faktury", MessageBoxButtons.OK,
                MessageBoxIcon.Information);
                 }));
@@ -364,6 +365,16 @@ namespace WSDDProtocolHandler
                         wProgr.Close();
                     }));
                     throw new ApplicationException(StringExt.Fmt("Při vracení podepsané faktury {0} došlo k chybě.", cFa), ex);
+                }
+
+                if (!String.IsNullOrEmpty(vratresp.Err))
+                {
+                    // Server podepsanou fakturu nepřevzal.
+                    gui.Proved(new Action(() =>
+                    {
+                        wProgr.Close();
+                    }));
+                    throw new ApplicationException(vratresp.Err);
                 }
                 gui.Proved(new Action(() =>
                 {

@@ -65,7 +65,7 @@ namespace WSDDProtocolHandler {
 				gui.Proved(() => {
 					wProgr.Close();
 				});
-				string msg = StringExt.Fmt("Při stahování dokumentu {0} (udda:{1}) přišla ze serveru neplatná odpověď.", pars.DocNamePrip, pars.UdDaId, ex.ResponseText);
+				string msg = StringExt.Fmt("Při stahování dokumentu {0} (udda:{1}) přišla ze serveru neplatná odpověď: {2}", pars.DocNamePrip, pars.UdDaId, ex.ResponseText);
 				throw new ApplicationException(msg, ex);
 			} catch (Exception ex) {
 				gui.Proved(() => {
@@ -97,6 +97,12 @@ namespace WSDDProtocolHandler {
 
 
 			string naStahuCestaFile = Path.Combine(naStahuCestaDir, Path.ChangeExtension(stazResp.Nazev, stazResp.Pripona));
+			if (Program.JeSpustitelny(naStahuCestaFile)) {
+				gui.Proved(() => {
+					wProgr.Close();
+				});
+				throw new ApplicationException(StringExt.Fmt("Dokument {0} (udda:{1}) je spustitelný soubor, komunikátor ho neotevře.", pars.DocNamePrip, pars.UdDaId));
+			}
 			File.WriteAllBytes(naStahuCestaFile, stazResp.Dokument);
 			FileAttributes isrWriteable = File.GetAttributes(naStahuCestaFile);
 			isrWriteable |= FileAttributes.ReadOnly;

@@ -10,12 +10,14 @@ namespace WSDDProtocolHandler
         {
             this.connStr = connStr;
 
-            var open = new MySqlConnection(connStr);
-            open.Open();
-            var Com = open.CreateCommand();
-            Com.CommandText = "SELECT COUNT(*) FROM DocStore";
-            var nCount = Com.ExecuteScalar();
-            open.Close();
+            using (var open = new MySqlConnection(connStr))
+            {
+                open.Open();
+                var Com = open.CreateCommand();
+                Com.CommandText = "SELECT COUNT(*) FROM DocStore";
+                var nCount = Com.ExecuteScalar();
+                open.Close();
+            }
         }
 
         /// <summary>
@@ -23,14 +25,16 @@ namespace WSDDProtocolHandler
         /// </summary>
         public byte[] VratDocStore(int id)
         {
-            var open = new MySqlConnection(connStr);
-            open.Open();
-            var Com = open.CreateCommand();
-            Com.CommandText = "SELECT Doc FROM DocStore WHERE Id = @Id";
-            Com.Parameters.AddWithValue("@Id", id);
-            var nCount = Com.ExecuteScalar();
-            open.Close();
-            return (nCount as byte[]);
+            using (var open = new MySqlConnection(connStr))
+            {
+                open.Open();
+                var Com = open.CreateCommand();
+                Com.CommandText = "SELECT Doc FROM DocStore WHERE Id = @Id";
+                Com.Parameters.AddWithValue("@Id", id);
+                var nCount = Com.ExecuteScalar();
+                open.Close();
+                return (nCount as byte[]);
+            }
         }
 
         /// <summary>
@@ -38,14 +42,16 @@ namespace WSDDProtocolHandler
         /// </summary>
         public void UlozDocStore(int id, byte[] doc)
         {
-            var open = new MySqlConnection(connStr);
-            open.Open();
-            var Com = open.CreateCommand();
-            Com.CommandText = "UPDATE DocStore SET Doc=@Doc WHERE Id = @Id";
-            Com.Parameters.AddWithValue("@Doc", doc);
-            Com.Parameters.AddWithValue("@Id", id);
-            Com.ExecuteNonQuery();
-            open.Close();
+            using (var open = new MySqlConnection(connStr))
+            {
+                open.Open();
+                var Com = open.CreateCommand();
+                Com.CommandText = "UPDATE DocStore SET Doc=@Doc WHERE Id = @Id";
+                Com.Parameters.AddWithValue("@Doc", doc);
+                Com.Parameters.AddWithValue("@Id", id);
+                Com.ExecuteNonQuery();
+                open.Close();
+            }
         }
     }
 }

@@ -42,6 +42,14 @@ namespace WSDDProtocolHandler {
 
 		static public bool MaDirectDocStore { get { return DirectDocStore != null; } }
 
+		/// <summary>Přípony souborů, které Windows při otevření spustí jako program nebo skript.</summary>
+		static readonly string[] spustitelnePripony = { ".exe", ".com", ".scr", ".pif", ".bat", ".cmd", ".msi", ".msp", ".msc", ".cpl", ".hta", ".js", ".jse", ".vbs", ".vbe", ".wsf", ".wsh", ".wsc", ".ps1", ".psm1", ".reg", ".lnk", ".url", ".scf", ".inf", ".jar", ".application", ".appref-ms", ".gadget" };
+
+		/// <summary>Zda by otevření staženého souboru spustilo program (takový soubor ze spisovky komunikátor neotevře).</summary>
+		public static bool JeSpustitelny(string soubor) {
+			return spustitelnePripony.Contains(Path.GetExtension(soubor.TrimEnd('.', ' ')).ToLowerInvariant());
+		}
+
 
 
 		// - - - pomocné fnkce
@@ -209,6 +217,7 @@ namespace WSDDProtocolHandler {
 			RegistryKey commandKlic = openKlic.CreateSubKey("command", RegistryKeyPermissionCheck.ReadWriteSubTree);
 			commandKlic.SetValue(null, "\"" + Path.Combine(instDir, "wsddph.exe") + "\" \"%1\"");
 			commandKlic.Close();
+			openKlic.Close();
 
 			shellKlic.Close();
 			ikonaklic.Close();
@@ -219,16 +228,17 @@ namespace WSDDProtocolHandler {
 
 			RegistryKey chChromeKy = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\Google\Chrome", RegistryKeyPermissionCheck.ReadWriteSubTree);
 
+			// bez dotazu smí wsdd: spouštět jen stránky spisovky (AdresaSpisovky v config.xml), jinak se prohlížeč uživatele zeptá
+			string adresaSpisovky = Config.Load().AdresaSpisovky;
 			string alpo = chChromeKy.GetValue("AutoLaunchProtocolsFromOrigins", "") as string;
 			if (string.IsNullOrEmpty(alpo)) {
-				alpo = "[{\"allowed_origins\": [\"*\"],\"protocol\": \"wsdd\"}]";
-			} else {
-				List<AutoLaunchProtocolsFromOriginsChromePolicyRow> alpoa = JsonSerializer.DeserializeFromString<List<AutoLaunchProtocolsFromOriginsChromePolicyRow>>(alpo);
-				var itemToRemove = alpoa.FirstOrDefault(r => r.protocol.Equals("wsdd", StringComparison.CurrentCultureIgnoreCase));
-				if (itemToRemove != null) alpoa.Remove(itemToRemove);
-				alpoa.Add(new AutoLaunchProtocolsFromOriginsChromePolicyRow("*", "wsdd"));
-				alpo = JsonSerializer.SerializeToString(alpoa);
+				alpo = "[]";
 			}
+			List<AutoLaunchProtocolsFromOriginsChromePolicyRow> alpoa = JsonSerializer.DeserializeFromString<List<AutoLaunchProtocolsFromOriginsChromePolicyRow>>(alpo);
+			var itemToRemove = alpoa.FirstOrDefault(r => r.protocol.Equals("wsdd", StringComparison.CurrentCultureIgnoreCase));
+			if (itemToRemove != null) alpoa.Remove(itemToRemove);
+			if (!string.IsNullOrEmpty(adresaSpisovky)) alpoa.Add(new AutoLaunchProtocolsFromOriginsChromePolicyRow(adresaSpisovky, "wsdd"));
+			alpo = JsonSerializer.SerializeToString(alpoa);
 			chChromeKy.SetValue("AutoLaunchProtocolsFromOrigins", alpo);
 			chChromeKy.Close();
 

@@ -27,6 +27,16 @@ namespace Tests
       return text;
     }
 
+    /// <summary>Dokument 4 je program (Program.exe): komunikátor ho neuloží (nehlásí Stazeno) ani neotevře.</summary>
+    private static void ProgramNeotevre(Spisovka s, string odkaz, string chyba)
+    {
+      Directory.CreateDirectory(s.Soubor("dokumenty", "4"));
+      File.WriteAllText(s.Soubor("dokumenty", "4", "Program.exe"), "MZ");
+      File.WriteAllText(s.Soubor("dokumenty", "4", "sablona"), "");
+      Assert.Contains(chyba, DokonciOtevrenim(Gui.Spust(odkaz)));
+      Assert.False(s.Prijal("Stazeno uzivatel 4"));
+    }
+
     [Fact]
     public void ZivostZaznamenaLoginRelaciAVerzi()
     {
@@ -51,6 +61,7 @@ namespace Tests
         Assert.Equal(File.ReadAllText(s.Soubor("dokumenty", "1", "Smlouva.txt")), File.ReadAllText(Stazeny("Smlouva.txt")));
         Assert.True(s.Prijal("Stazeni uzivatel 1 verze 1"));
         Assert.True(s.Prijal("Stazeno uzivatel 1 " + Path.GetDirectoryName(Stazeny(""))));
+        ProgramNeotevre(s, WSDDBase.VratWSDDOdkazOtevrit(WSDDBase.VER_JSVENC_PARAMS, "http", "localhost", s.Port, WsddServer.Server.AppPath, "uzivatel", 4, "Program", "exe", true, false), "Dokument Program.exe (udda:4) je spustitelný soubor");
       }
     }
 
@@ -64,6 +75,7 @@ namespace Tests
         Assert.True(File.GetAttributes(Stazeny("Smlouva.txt")).HasFlag(FileAttributes.ReadOnly));
         Assert.True(s.Prijal("Stazeno uzivatel 1"));
         File.SetAttributes(Stazeny("Smlouva.txt"), FileAttributes.Normal);
+        ProgramNeotevre(s, WSDDBase.VratWSDDOdkazZobrazit(WSDDBase.VER_JSVENC_PARAMS, "http", "localhost", s.Port, WsddServer.Server.AppPath, "uzivatel", 4, "Program", "exe"), "Dokument Program.exe (udda:4) je spustitelný soubor");
       }
     }
 
@@ -80,6 +92,7 @@ namespace Tests
         Assert.Equal(File.ReadAllText(s.Soubor("dokumenty", "2", "Dopis.txt")), File.ReadAllText(Stazeny("Dopis.txt")));
         Assert.True(s.Prijal("StazeniSab uzivatel 2 verze 1"));
         Assert.True(s.Prijal("Stazeno uzivatel 2"));
+        ProgramNeotevre(s, WSDDBase.VratWSDDOdkazOtevritSablonu(WSDDBase.VER_JSVENC_PARAMS, "http", "localhost", s.Port, WsddServer.Server.AppPath, "uzivatel", 4, "Program", "exe", true), "Šablona Program.exe (udda:4) má neplatný název souboru.");
       }
     }
 
@@ -95,21 +108,38 @@ namespace Tests
     }
 
     [Fact]
+    public void StaryOdkazNerozdeliNazevSCarkou()
+    {
+      var stara = new Version("3.0.0.5285");
+      Assert.Equal(new[] { "wsdd:spdf", "http://h:80/app", "u", "3", "Smlouva  dodatek.pdf", "True", "2" },
+        WSDDBase.VratWSDDOdkazPodepsatPDF(stara, "http", "h", 80, "/app", "u", 3, "Smlouva, dodatek", "pdf", true, 2).Split(','));
+      Assert.Equal(new[] { "wsdd:sab", "http://h:80/app", "u", "2", "Dopis  kopie.docx", "False" },
+        WSDDBase.VratWSDDOdkazOtevritSablonu(stara, "http", "h", 80, "/app", "u", 2, "Dopis, kopie", "docx", false).Split(','));
+    }
+
+    private static void Odpovez(HttpListener listener, byte[] odpoved, string typ)
+    {
+      listener.BeginGetContext(ar =>
+      {
+        var ctx = listener.EndGetContext(ar);
+        ctx.Response.ContentType = typ;
+        ctx.Response.OutputStream.Write(odpoved, 0, odpoved.Length);
+        ctx.Response.Close();
+      }, null);
+    }
+
+    [Fact]
     public void NeplatnaOdpovedAZruseniKomunikace()
     {
       var listener = new HttpListener();
       listener.Prefixes.Add("http://localhost:18391/");
       listener.Start();
-      listener.BeginGetContext(ar =>
-      {
-        var ctx = listener.EndGetContext(ar);
-        var html = Encoding.UTF8.GetBytes("<html>Přihlášení</html>");
-        ctx.Response.ContentType = "text/html; charset=utf-8";
-        ctx.Response.OutputStream.Write(html, 0, html.Length);
-        ctx.Response.Close();
-      }, null);
+      Odpovez(listener, Encoding.UTF8.GetBytes("<html>Přihlášení</html>"), "text/html; charset=utf-8");
       var ex = Assert.Throws<HttpComInvalidResponse>(() => new HttpCom().PostAndWait<WSDDLiveResp>("http://localhost:18391/Kom/WSDD", new WSDDLiveReq()));
       Assert.Equal("<html>Přihlášení</html>", ex.ResponseText);
+      // odpověď s cizím typem (ne zprávou WSDD) se nedeserializuje
+      Odpovez(listener, UniCom.Pack(new System.Collections.Specialized.StringCollection()), "application/octet-stream");
+      Assert.Throws<System.Runtime.Serialization.SerializationException>(() => new HttpCom().PostAndWait<WSDDLiveResp>("http://localhost:18391/Kom/WSDD", new WSDDLiveReq()));
       listener.Close();
 
       using (var s = new Spisovka())
@@ -117,6 +147,7 @@ namespace Tests
         var com = new HttpCom();
         com.Cancel();
         Assert.Throws<HttpComCanceledException>(() => com.PostAndWait<WSDDLiveResp>(s.Url + "/Kom/WSDD", new WSDDLiveReq()));
+        Assert.NotNull(com.PostAndWait<WSDDLiveResp>(s.Url + "/Kom/WSDD", new WSDDLiveReq())); // zrušení platí jen jednou
       }
     }
   }

@@ -34,13 +34,24 @@ namespace Tests
         Assert.Equal("", k.GetValue("URL Protocol"));
       using (var k = Registry.ClassesRoot.OpenSubKey(@"wsdd\DefaultIcon"))
         Assert.Equal(Path.Combine(Program.instDir, "wsddph.exe") + ",0", k.GetValue(null));
-      using (var ch = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Google\Chrome"))
-      {
-        var radky = JsonSerializer.DeserializeFromString<List<AutoLaunchProtocolsFromOriginsChromePolicyRow>>((string)ch.GetValue("AutoLaunchProtocolsFromOrigins"));
-        Assert.Equal(new[] { "mailto", "wsdd" }, radky.Select(r => r.protocol));
-        Assert.Equal(new[] { "*" }, radky[1].allowed_origins);
-      }
+      // bez adresy spisovky se prohlížeč na wsdd: zeptá: řádek wsdd zmizí, cizí zůstane
+      Assert.Equal(new[] { "mailto" }, RadkyChromu().Select(r => r.protocol));
       Assert.True(File.Exists(Path.Combine(Program.instDir, "config.xml")));
+
+      var c = WSDDProtocolHandler.Config.Load();
+      c.AdresaSpisovky = "https://spisovka.firma.cz";
+      c.Save();
+      Program.autoInstall();
+      var radky = RadkyChromu();
+      Assert.Equal(new[] { "mailto", "wsdd" }, radky.Select(r => r.protocol));
+      Assert.Equal(new[] { "https://spisovka.firma.cz" }, radky[1].allowed_origins);
+      new WSDDProtocolHandler.Config().Save();
+    }
+
+    private static List<AutoLaunchProtocolsFromOriginsChromePolicyRow> RadkyChromu()
+    {
+      using (var ch = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Google\Chrome"))
+        return JsonSerializer.DeserializeFromString<List<AutoLaunchProtocolsFromOriginsChromePolicyRow>>((string)ch.GetValue("AutoLaunchProtocolsFromOrigins"));
     }
 
     [Fact]

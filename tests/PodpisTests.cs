@@ -18,6 +18,19 @@ namespace Tests
       Assert.Contains("Signature Field Name: " + pole, info);
       Assert.Contains("Signer Certificate Common Name: WSDD Test", info);
       Assert.Contains("Signature Validation: Signature is Valid.", info);
+      Assert.Contains("Signing Hash Algorithm: SHA-256", info);
+    }
+
+    /// <summary>Spisovka podepsané nepřevezme (položka uzamčená): chyba spisovky v wEx, žádné hlášení úspěchu.</summary>
+    private static void UzamcenoNeprevezme(Spisovka s, string odkaz, string slozka, string chyba)
+    {
+      File.WriteAllText(Path.Combine(slozka, "zamceno"), "");
+      var t = Gui.Spust(odkaz);
+      var ex = Gui.Cekej<wEx>();
+      Assert.Contains(chyba + ", spisovka vrácenou verzi nepřevezme.", Gui.Texty(ex));
+      Gui.Klikni(ex, "OK");
+      Gui.Dokonci(t);
+      File.Delete(Path.Combine(slozka, "zamceno"));
     }
 
     /// <summary>Obdélník podpisového pole (levý dolní a pravý horní roh).</summary>
@@ -45,6 +58,8 @@ namespace Tests
       using (var s = new Spisovka())
       {
         var pdfPred = File.ReadAllBytes(s.Soubor("faktury", "5", "cz.pdf"));
+        UzamcenoNeprevezme(s, s.Odkaz("wsdd:s"), s.Soubor("faktury", "5"), "Faktura 5 je uzamčená");
+        Assert.Equal(pdfPred, File.ReadAllBytes(s.Soubor("faktury", "5", "cz.pdf")));
         Gui.Dokonci(Gui.Spust(s.Odkaz("wsdd:s")));
         Assert.True(s.Prijal("VraceniFa uzivatel 5"));
 
@@ -70,6 +85,7 @@ namespace Tests
       Gui.NastavCert(null, Gui.Certifikat().Thumbprint);
       using (var s = new Spisovka())
       {
+        UzamcenoNeprevezme(s, s.Odkaz("wsdd:spdf"), s.Soubor("dokumenty", "3"), "Dokument 3 je uzamčený");
         Gui.Dokonci(Gui.Spust(s.Odkaz("wsdd:spdf")));
         Assert.True(s.Prijal("Podepsano uzivatel 3 verze 2"));
         OverPdf(File.ReadAllBytes(s.Soubor("dokumenty", "3", "Rozhodnuti.pdf")), "Podpis");

@@ -93,7 +93,7 @@ namespace RalraVel.Data
     public static string VratWSDDOdkazPodepsatPDF(Version wsddVer, string urlScheme, string urlHost, int urlPort, string appPath, string login, int udDaId, string dokNazev, string dokPrip, bool poslVerze, int misto)
     {
       var url = string.Format("{0}://{1}:{2}{3}", urlScheme, urlHost, urlPort, appPath);
-      var dokNazevPrip = string.Format("{0}.{1}", dokNazev, dokPrip);
+      var dokNazevPrip = string.Format("{0}.{1}", dokNazev.Replace(',', ' '), dokPrip.Replace(',', ' '));
       string wsddOdkaz;
       if (wsddVer >= VER_JSVENC_PARAMS)
       {
@@ -131,7 +131,7 @@ namespace RalraVel.Data
     public static string VratWSDDOdkazOtevritSablonu(Version wsddVer, string urlScheme, string urlHost, int urlPort, string appPath, string login, int udDaId, string dokNazev, string dokPrip, bool poslVerze)
     {
       var url = string.Format("{0}://{1}:{2}{3}", urlScheme, urlHost, urlPort, appPath);
-      var dokNazevPrip = string.Format("{0}.{1}", dokNazev, dokPrip);
+      var dokNazevPrip = string.Format("{0}.{1}", dokNazev.Replace(',', ' '), dokPrip.Replace(',', ' '));
       string wsddOdkaz;
       if (wsddVer >= VER_JSVENC_PARAMS)
       {

@@ -8,6 +8,8 @@ namespace WSDDProtocolHandler
   public class Config
   {
     public string DocStore { get; set; }
+    /// <summary>Původ stránek spisovky (např. https://spisovka.firma.cz), kterým Chrome dovolí spustit wsdd: bez dotazu.</summary>
+    public string AdresaSpisovky { get; set; }
     public List<UsrConfig> UzivCfg { get; set; }
 
     public Config()

@@ -163,7 +163,7 @@ namespace WSDDProtocolHandler
             var certParser = new Org.BouncyCastle.X509.X509CertificateParser();
             var certBC = new Org.BouncyCastle.X509.X509Certificate[] { certParser.ReadCertificate(cert.RawData) };
 
-            var signature = new X509Certificate2Signature(cert, "SHA-1");
+            var signature = new X509Certificate2Signature(cert, "SHA-256");
 
             // podepsat
             var reader = new PdfReader(stazeniResp.Dokument);
@@ -231,6 +231,7 @@ namespace WSDDProtocolHandler
 
                 gui.Proved(() =>
                 {
+                  this.wProgr.Close();
                   this.wProgr = new wProgress();
                   this.wProgr.Show(this.gui.Window);
                 });
@@ -286,6 +287,15 @@ namespace WSDDProtocolHandler
                         this.wProgr.Close();
                     });
                     throw new ApplicationException("Při vracení podepsaného dokumentu {0} došlo k chybě.".Fmt(pars.Url), ex);
+                }
+
+                if (!string.IsNullOrEmpty(vracenire.Err))
+                {
+                    gui.Proved(() =>
+                    {
+                        this.wProgr.Close();
+                    });
+                    throw new ApplicationException(vracenire.Err);
                 }
 
                 gui.Proved(() =>

@@ -48,6 +48,7 @@ namespace WSDDProtocolHandler
             parentSlozka = parentDir.FullName;
           vybranaSlozka = dlg.SelectedPath;
         }
+        dlg.Dispose();
       });
 
       if (string.IsNullOrEmpty(vybranaSlozka))

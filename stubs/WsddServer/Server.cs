@@ -103,6 +103,7 @@ namespace WsddServer
     private void Obsluz(HttpListenerContext ctx)
     {
       byte[] odpoved;
+      bool chyba = false;
       try
       {
         if (!ctx.Request.HttpMethod.Equals("POST") || !ctx.Request.Url.AbsolutePath.Equals(AppPath + "/Kom/WSDD", StringComparison.OrdinalIgnoreCase))
@@ -114,11 +115,12 @@ namespace WsddServer
       }
       catch (Exception ex)
       {
-        ctx.Response.StatusCode = 500;
+        chyba = true;
         odpoved = System.Text.Encoding.UTF8.GetBytes(ex.Message);
       }
       try
       {
+        if (chyba) ctx.Response.StatusCode = 500;
         ctx.Response.ContentLength64 = odpoved.Length;
         ctx.Response.OutputStream.Write(odpoved, 0, odpoved.Length);
         ctx.Response.Close();
@@ -188,14 +190,14 @@ namespace WsddServer
         case WSDDVraceniReq r:
           {
             var resp = new WSDDVraceniResp();
-            if (Dokument(r.UdalostDAId, resp))
+            if (Dokument(r.UdalostDAId, resp) && !Zamceno(DokumentDir(r.UdalostDAId), resp, "Dokument " + r.UdalostDAId + " je uzamčený"))
               Zapis("Vraceni " + r.Login + " " + r.UdalostDAId + " verze " + NovaVerze(r.UdalostDAId, r.Login, r.MaDirectDocStore ? null : r.Dokument, r.DocHash));
             return resp;
           }
         case WSDDPodepsanoReq r:
           {
             var resp = new WSDDPodepsanoResp();
-            if (!Dokument(r.UdalostDAId, resp)) return resp;
+            if (!Dokument(r.UdalostDAId, resp) || Zamceno(DokumentDir(r.UdalostDAId), resp, "Dokument " + r.UdalostDAId + " je uzamčený")) return resp;
             Zapis("Podepsano " + r.Login + " " + r.UdalostDAId + " verze " + NovaVerze(r.UdalostDAId, r.Login, r.Dokument, r.DocHash) + " hash " + r.DocHash);
             if (r.Dokument == null) NactiZDocStore(r.UdalostDAId);
             return resp;
@@ -231,6 +233,7 @@ namespace WsddServer
             var resp = new WSDDVraceniFaResp();
             var dir = Path.Combine(data, "faktury", r.IdFa.ToString());
             if (!Directory.Exists(dir)) { resp.Err = "Faktura " + r.IdFa + " ve spisovce není."; return resp; }
+            if (Zamceno(dir, resp, "Faktura " + r.IdFa + " je uzamčená")) return resp;
             var soubory = new[] { "cz.pdf", "jaz.pdf", "isdoc.xml" };
             var obsahy = new[] { r.PdfCz, r.PdfJaz, r.XmlIsdoc };
             for (int i = 0; i < 3; i++)
@@ -314,10 +317,18 @@ namespace WsddServer
       return false;
     }
 
-    /// <summary>Soubor dokumentu: jediný soubor složky mimo hodnoty.txt, sablona a stav.txt.</summary>
+    /// <summary>Soubor dokumentu: jediný soubor složky mimo hodnoty.txt, sablona, zamceno a stav.txt.</summary>
     private static string DokumentSoubor(string dir)
     {
-      return Directory.GetFiles(dir).Single(f => !new[] { "hodnoty.txt", "sablona", "stav.txt" }.Contains(Path.GetFileName(f)));
+      return Directory.GetFiles(dir).Single(f => !new[] { "hodnoty.txt", "sablona", "zamceno", "stav.txt" }.Contains(Path.GetFileName(f)));
+    }
+
+    /// <summary>Uzamčená položka (prázdný soubor "zamceno" v její složce): spisovka vrácenou verzi nepřevezme.</summary>
+    private static bool Zamceno(string dir, WSDDRespBase resp, string polozka)
+    {
+      if (!File.Exists(Path.Combine(dir, "zamceno"))) return false;
+      resp.Err = polozka + ", spisovka vrácenou verzi nepřevezme.";
+      return true;
     }
 
     /// <summary>Stav dokumentu: verze, kdo ji vrátil, hash (prázdný = spočítat ze souboru).</summary>

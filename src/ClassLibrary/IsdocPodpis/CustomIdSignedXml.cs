@@ -22,7 +22,7 @@ namespace RalraVel.IsdocPodpis {
       if (string.Compare(id, KeyInfo.Id, StringComparison.OrdinalIgnoreCase) == 0)
         return KeyInfo.GetXml();
 
-      if (id != null && id.IndexOf('\'') >= 0)
+      if (obj == null || (id != null && id.IndexOf('\'') >= 0))
         return null;
 
       var node = obj.SelectSingleNode("//*[@Id = '" + id + "']");

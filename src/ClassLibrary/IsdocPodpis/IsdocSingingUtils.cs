@@ -13,7 +13,7 @@ namespace RalraVel.IsdocPodpis {
         throw new CryptographicException("Certifikát nemá soukromý klíč.");
 
       var signedXml = new CustomIdSignedXml(doc, doc.DocumentElement);
-      signedXml.SigningKey = cert.PrivateKey;
+      signedXml.SigningKey = cert.GetRSAPrivateKey();
       signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
 
       var reference = new Reference("");

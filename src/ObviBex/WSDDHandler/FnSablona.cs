@@ -133,7 +133,7 @@ namespace WSDDProtocolHandler
              if (!Directory.Exists(verzedir)) Directory.CreateDirectory(verzedir);
              string souborsablony = Path.Combine(verzedir, Path.GetFileName(Path.ChangeExtension(stazeniResp.Nazev, stazeniResp.Pripona)));
              string verzedirPlna = Path.GetFullPath(verzedir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-             if (!Path.GetFullPath(souborsablony).StartsWith(verzedirPlna, StringComparison.OrdinalIgnoreCase))
+             if (!Path.GetFullPath(souborsablony).StartsWith(verzedirPlna, StringComparison.OrdinalIgnoreCase) || Program.JeSpustitelny(souborsablony))
              {
                  gui.Proved(() =>
                  {
@@ -291,6 +291,16 @@ namespace WSDDProtocolHandler
                             wProgr.Close();
                         });
                         throw ex;
+                    }
+
+                    if (!string.IsNullOrEmpty(vraceniResp.Err))
+                    {
+                        // server vracenou sablonu neprevzal
+                        gui.Proved(() =>
+                        {
+                            wProgr.Close();
+                        });
+                        throw new ApplicationException(vraceniResp.Err, null);
                     }
 
                     gui.Proved(() =>

@@ -77,7 +77,11 @@ namespace RalraVel.Tools
       if (exception != null)
         throw new ApplicationException(string.Format("Při komunikaci došlo k chybě {0}.", url), exception);
       if (canceled)
+      {
+        // zrušení platí jen pro tento požadavek, další požadavek téhož komunikátoru proběhne
+        cancelRequest = canceled = false;
         throw new HttpComCanceledException(url);
+      }
 
       UniCom uniCom = null;
 

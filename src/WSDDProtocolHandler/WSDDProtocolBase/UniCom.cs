@@ -97,6 +97,9 @@ namespace RalraVel.Tools
         var type = AppDomain.CurrentDomain.GetAssemblies()
           .SelectMany(a => a.GetTypes())
            .FirstOrDefault(t => t.FullName == typeName);
+        // jen typy zpráv (z tohoto assembly) a Version, jiný typ by mohl při deserializaci spustit cizí kód
+        if (type == null || (type.Assembly != typeof(UniCom).Assembly && type != typeof(Version)))
+          throw new SerializationException("Nepovolený typ " + typeName + " ve zprávě.");
         return type;
       }
     }
