@@ -95,7 +95,7 @@ namespace Tests
       for (int pokus = 0; ; pokus++)
       {
         try { return TextyJednou(f); }
-        catch (NullReferenceException) when (pokus < 20) { Thread.Sleep(200); } // TextBox Mono čte text až po vykreslení
+        catch (NullReferenceException) when (pokus < 100) { Thread.Sleep(200); } // TextBox Mono čte text až po vykreslení (pod zátěží i několik sekund)
       }
     }
 

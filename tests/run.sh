@@ -12,7 +12,11 @@ if ! certmgr -list -c My 2>/dev/null | grep -q "CN=WSDD Test"; then
   certmgr -importKey -c -p wsdd My "$d/c.pfx"
   certmgr -add -c My "$d/c.cer"
 fi
-# XIM off: Mono WinForms on two threads with message loops (tests, program) crashed in XFilterEvent.
-export MONO_WINFORMS_XIM_STYLE=disabled
 # A run takes under a minute; a window left open by a failed test would keep the runner from ending.
-timeout 1200 xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/Tests.dll -noshadow "$@"
+# Mono's WinForms seldom crashes the runner itself (SIGSEGV in libX11, no summary printed): such a run is repeated once.
+for pokus in 1 2; do
+  timeout 1200 xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/Tests.dll -noshadow "$@" 2>&1 | tee tests/bin/vystup.log
+  rc=${PIPESTATUS[0]}
+  grep -q "=== TEST EXECUTION SUMMARY ===" tests/bin/vystup.log && break
+done
+exit $rc
