@@ -19,7 +19,7 @@ namespace WSDDProtocolHandler
       for (var e = ex; e != null; e = e.InnerException)
         sb.AppendLine(e.Message + " (" + e.GetType().FullName + ")");
       sb.AppendLine().Append(ex.ToString());
-      var tbChyba = new TextBox() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Text = sb.ToString(), Location = new Point(10, 10), Size = new Size(500, 205) };
+      var tbChyba = new TextBox() { Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both, Text = sb.ToString(), Location = new Point(10, 10), Size = new Size(500, 205) };
       var btOk = new Button() { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(430, 225), Size = new Size(80, 25) };
       AcceptButton = btOk;
       Controls.AddRange(new Control[] { tbChyba, btOk });
