@@ -278,7 +278,7 @@ namespace WSDDProtocolHandler
                     isdocXMLDoc.Load(new System.IO.MemoryStream(resp.XmlIsdoc));
 
                     // create instance of ISDOC signer
-                    var isdocSigner = new RalraVel.IsdocPodpis.IsdocSingingUtils();
+                    var isdocSigner = new RalraVel.IsdocPodpis.IsdocSigningUtils();
                     XmlDocument isdocSignedDoc = null;
                     try
                     {

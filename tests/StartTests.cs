@@ -73,13 +73,13 @@ namespace Tests
     {
       var doc = new XmlDocument() { PreserveWhitespace = true };
       doc.Load(System.IO.Path.Combine(Spisovka.Koren(), "stubs", "sample-data", "faktury", "5", "isdoc.xml"));
-      var podepsany = new IsdocSingingUtils().Sign(doc, Gui.Certifikat());
+      var podepsany = new IsdocSigningUtils().Sign(doc, Gui.Certifikat());
       Assert.True(Over(podepsany));
       podepsany.GetElementsByTagName("ID")[0].InnerText = "FA6";
       Assert.False(Over(podepsany));
 
       var bezKlice = new X509Certificate2(Gui.Certifikat().RawData);
-      Assert.Throws<CryptographicException>(() => new IsdocSingingUtils().Sign(doc, bezKlice));
+      Assert.Throws<CryptographicException>(() => new IsdocSigningUtils().Sign(doc, bezKlice));
     }
 
     public static bool Over(XmlDocument doc)

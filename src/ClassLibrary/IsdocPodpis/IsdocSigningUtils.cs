@@ -7,7 +7,7 @@ namespace RalraVel.IsdocPodpis {
   /// <summary>
   /// Podpis faktury ISDOC obálkovým XML podpisem (enveloped) certifikátem uživatele.
   /// </summary>
-  public class IsdocSingingUtils {
+  public class IsdocSigningUtils {
     public XmlDocument Sign(XmlDocument doc, X509Certificate2 cert) {
       if (!cert.HasPrivateKey)
         throw new CryptographicException("Certifikát nemá soukromý klíč.");
