@@ -83,19 +83,19 @@ namespace WSDDProtocolHandler {
 
 				try {
 					Config conf = Config.Load();
-					string docNcstStr = null;
+					string docStoreConnStr = null;
 					if (string.IsNullOrEmpty(conf.DocStore)) {
 						// převzetí z webconfigu na poprvé
-						ConnectionStringSettings docNcstWc = ConfigurationManager.ConnectionStrings["DocStore"];
-						if (docNcstWc != null && !string.IsNullOrEmpty(docNcstWc.ConnectionString)) {
-							conf.DocStore = docNcstWc.ConnectionString;
+						ConnectionStringSettings docStoreConnWc = ConfigurationManager.ConnectionStrings["DocStore"];
+						if (docStoreConnWc != null && !string.IsNullOrEmpty(docStoreConnWc.ConnectionString)) {
+							conf.DocStore = docStoreConnWc.ConnectionString;
 							conf.Save();
 						}
 					}
 
 
-					docNcstStr = conf.DocStore;
-					if (!string.IsNullOrEmpty(docNcstStr)) DirectDocStore = new MySqlDocStore(docNcstStr);
+					docStoreConnStr = conf.DocStore;
+					if (!string.IsNullOrEmpty(docStoreConnStr)) DirectDocStore = new MySqlDocStore(docStoreConnStr);
 
 					string cinost = args[0];
 
@@ -157,35 +157,35 @@ namespace WSDDProtocolHandler {
 
 
 						string url = args[1] + "/Kom/WSDD";
-						string sessionId = args[2];
+						string login = args[2];
 						if (cinost.Equals(FNC_LIVE, StringComparison.CurrentCultureIgnoreCase)) {
-							string login = args[3];
-							fncLive(url, login, sessionId);
+							string sessionId = args[3];
+							fncLive(url, sessionId, login);
 						} else if (cinost.Equals(FNC_EPR_SIG_SETT, StringComparison.CurrentCultureIgnoreCase)) {
 							string certThumb = args[3];
-							fncEprSignSett(url, sessionId, certThumb);
+							fncEprSignSett(url, login, certThumb);
 						} else if (cinost.Equals(FNC_SIGN, StringComparison.CurrentCultureIgnoreCase)) {
-							int udDaId = Convert.ToInt32(args[3]);
-							string docName = args[4];
-							int udVeId = Convert.ToInt32(args[5]);
+							int idFa = Convert.ToInt32(args[3]);
+							string cFa = args[4];
+							int misto = Convert.ToInt32(args[5]);
 
 							wWsddPh wWsddPh = new wWsddPh();
-							wWsddPh.Funkce = new FnPodepis(wWsddPh, url, sessionId, udDaId, docName, udVeId);
+							wWsddPh.Funkce = new FnPodepis(wWsddPh, url, login, idFa, cFa, misto);
 							Application.Run(wWsddPh);
 						} else if (cinost.Equals(FNC_EPR_SIGN, StringComparison.CurrentCultureIgnoreCase)) {
-							int udEpId = Convert.ToInt32(args[3]);
-							string docName = args[4];
+							int idSkup = Convert.ToInt32(args[3]);
+							string fingerprint = args[4];
 
 							wWsddPhWIcon wWsddPh = new wWsddPhWIcon();
-							wWsddPh.Funkce = new FnEprPodepis(wWsddPh, url, sessionId, docName, udEpId);
+							wWsddPh.Funkce = new FnEprPodepis(wWsddPh, url, login, fingerprint, idSkup);
 							Application.Run(wWsddPh);
 						} else if (cinost.Equals(FNC_UPLOAD_FLDR, StringComparison.CurrentCultureIgnoreCase)) {
-							RalraVel.D2.Doc.FldrInfo udFo = RalraVel.D2.Doc.FldrInfo.Parse(args[3]);
+							RalraVel.D2.Doc.FldrInfo tgt = RalraVel.D2.Doc.FldrInfo.Parse(args[3]);
 
 
 							wWsddPh wWsddPh = new wWsddPh();
 							wWsddPh.ShowInTaskbar = true;
-							wWsddPh.Funkce = new FnUploadFolder(wWsddPh, url, sessionId, udFo);
+							wWsddPh.Funkce = new FnUploadFolder(wWsddPh, url, login, tgt);
 							Application.Run(wWsddPh);
 						}
 					}  // ReSharper restore ConditionIsAlwaysTrueOrFalse
@@ -226,11 +226,11 @@ namespace WSDDProtocolHandler {
 
 
 
-			RegistryKey chChromeKy = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\Google\Chrome", RegistryKeyPermissionCheck.ReadWriteSubTree);
+			RegistryKey chromeKlic = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\Google\Chrome", RegistryKeyPermissionCheck.ReadWriteSubTree);
 
 			// bez dotazu smí wsdd: spouštět jen stránky spisovky (AdresaSpisovky v config.xml), jinak se prohlížeč uživatele zeptá
 			string adresaSpisovky = Config.Load().AdresaSpisovky;
-			string alpo = chChromeKy.GetValue("AutoLaunchProtocolsFromOrigins", "") as string;
+			string alpo = chromeKlic.GetValue("AutoLaunchProtocolsFromOrigins", "") as string;
 			if (string.IsNullOrEmpty(alpo)) {
 				alpo = "[]";
 			}
@@ -239,8 +239,8 @@ namespace WSDDProtocolHandler {
 			if (itemToRemove != null) alpoa.Remove(itemToRemove);
 			if (!string.IsNullOrEmpty(adresaSpisovky)) alpoa.Add(new AutoLaunchProtocolsFromOriginsChromePolicyRow(adresaSpisovky, "wsdd"));
 			alpo = JsonSerializer.SerializeToString(alpoa);
-			chChromeKy.SetValue("AutoLaunchProtocolsFromOrigins", alpo);
-			chChromeKy.Close();
+			chromeKlic.SetValue("AutoLaunchProtocolsFromOrigins", alpo);
+			chromeKlic.Close();
 
 
 			Config conf = Config.Load();
@@ -261,15 +261,15 @@ namespace WSDDProtocolHandler {
 			liveReq.Verze = a.GetName().Version;
 			liveReq.DAPath = a.Location;
 
-			WSDDLiveResp stazResp = new HttpCom().PostAndWait<WSDDLiveResp>(url, liveReq);
+			new HttpCom().PostAndWait<WSDDLiveResp>(url, liveReq);
 		}
 
 		static void fncEprSignSett(string url, string login, string vybCert) {
 			wSetCertEpr wsce = new wSetCertEpr(vybCert);
 			Application.Run(wsce);
 
-			WSDDEprSignSettReq liveReq = new WSDDEprSignSettReq(login, wsce.vybranyCert);
-			WSDDEprSignSettResp stazResp = new HttpCom().PostAndWait<WSDDEprSignSettResp>(url, liveReq);
+			WSDDEprSignSettReq signSettReq = new WSDDEprSignSettReq(login, wsce.vybranyCert);
+			new HttpCom().PostAndWait<WSDDEprSignSettResp>(url, signSettReq);
 		}
 	}
 }
