@@ -38,8 +38,7 @@ namespace WSDDProtocolHandler
 
         public void Proved()
         {
-            X509Certificate2 cert = null;
-            cert = wSetCertFa.NactiCert(fingerprint);
+            X509Certificate2 cert = wSetCertFa.NactiCert(fingerprint);
             if (cert == null)
             {
                 throw new ApplicationException("Vybraný certifikát není k dispizici, nelze podepisovat.");
@@ -78,8 +77,7 @@ namespace WSDDProtocolHandler
                 if (!String.IsNullOrEmpty(respVratsk.Err))
                 {
                     // Server nám vznesl námitky.
-                    string msg = respVratsk.Err;
-                    throw new ApplicationException(msg);
+                    throw new ApplicationException(respVratsk.Err);
                 }
 
                 int pocetCelk = respVratsk.Podani.Length;
@@ -120,8 +118,7 @@ namespace WSDDProtocolHandler
                     if (!String.IsNullOrEmpty(respskh.Err))
                     {
                         // Server nám vznesl námitky.
-                        string msg = respskh.Err;
-                        throw new ApplicationException(msg);
+                        throw new ApplicationException(respskh.Err);
                     }
 
                     break;
@@ -169,8 +166,7 @@ namespace WSDDProtocolHandler
             if (!String.IsNullOrEmpty(resp.Err))
             {
                 // Server nám vznesl námitky.
-                string msg = resp.Err;
-                throw new ApplicationException(msg);
+                throw new ApplicationException(resp.Err);
             }
 
             // Máme dokument, podepíšem.
@@ -230,8 +226,7 @@ namespace WSDDProtocolHandler
             if (respp != null && !String.IsNullOrEmpty(respp.Err))
             {
                 // Server nám vznesl námitky.
-                string msg = respp.Err;
-                throw new ApplicationException(msg);
+                throw new ApplicationException(respp.Err);
             }
             // Hotovo
             return true;

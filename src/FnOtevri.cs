@@ -162,7 +162,7 @@ namespace WSDDProtocolHandler {
 			bool chceUlozit = true;
 			if (bylaZmena && !pars.PosledniVerze) {
 				gui.Proved(() => {
-					DialogResult r = MessageBox.Show(gui.Window, $"Máte otevřenou starou verzi dokumentu. Chcete jí opravdu přepsat?", $"Není poslední verze", MessageBoxButtons.YesNo);
+					DialogResult r = MessageBox.Show(gui.Window, "Máte otevřenou starou verzi dokumentu. Chcete jí opravdu přepsat?", "Není poslední verze", MessageBoxButtons.YesNo);
 					chceUlozit = (r == DialogResult.Yes);
 				});
 			}
@@ -184,9 +184,9 @@ namespace WSDDProtocolHandler {
 			if (daSeNeukladat) {
 				gui.Proved(() => {
 					if (bylaZmena & chceUlozit) {
-						DialogResult r = MessageBox.Show(gui.Window, $"V době, kdy jste měl tento dokument otevřený, jej změnil uživatel " + zmenaResp.JmenoUzivZmeny + "." + Environment.NewLine + "Chcete dokument uložit a přepsat změny, které udělal?", $"Byla změna", MessageBoxButtons.YesNo);
+						DialogResult r = MessageBox.Show(gui.Window, "V době, kdy jste měl tento dokument otevřený, jej změnil uživatel " + zmenaResp.JmenoUzivZmeny + "." + Environment.NewLine + "Chcete dokument uložit a přepsat změny, které udělal?", "Byla změna", MessageBoxButtons.YesNo);
 						bylaZmena = (r == DialogResult.Yes);
-					} else MessageBox.Show(gui.Window, $"V době, kdy jste měl tento dokument otevřený, jej změnil uživatel " + zmenaResp.JmenoUzivZmeny + ".", $"Byla změna", MessageBoxButtons.OK);
+					} else MessageBox.Show(gui.Window, "V době, kdy jste měl tento dokument otevřený, jej změnil uživatel " + zmenaResp.JmenoUzivZmeny + ".", "Byla změna", MessageBoxButtons.OK);
 				});
 			}
 			if (bylaZmena) {

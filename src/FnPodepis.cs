@@ -157,8 +157,7 @@ namespace WSDDProtocolHandler
                 {
                     wProgr.Close();
                 }));
-                string msg = resp.Err;
-                throw new ApplicationException(msg);
+                throw new ApplicationException(resp.Err);
             }
 
             gui.Proved(new Action(() =>
@@ -235,7 +234,7 @@ namespace WSDDProtocolHandler
                 }
 
                 // Pokud je jazyková verze, podepíšu i ji.
-                byte[] docIsdoc = null;
+                byte[] docJaz = null;
                 if (resp.PdfJaz != null)
                 {
                     pdfReader = new iTextSharp.text.pdf.PdfReader(resp.PdfJaz);
@@ -264,7 +263,7 @@ namespace WSDDProtocolHandler
                         }
                         iTextSharp.text.pdf.security.MakeSignature.SignDetached(sap, pks, chain, null, null, null, 0, iTextSharp.text.pdf.security.CryptoStandard.CMS);
 
-                        docIsdoc = fout.ToArray();
+                        docJaz = fout.ToArray();
                     }
                 }
 
@@ -298,7 +297,7 @@ namespace WSDDProtocolHandler
                 }
 
                 // Požadavek.
-                var vraceni = new WSDDVraceniFaReq(login, idFa, doc, docIsdoc, docXmlIsdoc, Program.MaDirectDocStore);
+                var vraceni = new WSDDVraceniFaReq(login, idFa, doc, docJaz, docXmlIsdoc, Program.MaDirectDocStore);
                 var vraceniCom = new RalraVel.Tools.HttpCom();
                 // Nejprve hlášky pro uživatele.
                 vraceniCom.RequestBegin += new Action(() =>
@@ -326,8 +325,8 @@ namespace WSDDProtocolHandler
                     if (Program.MaDirectDocStore)
                     {
                         Program.DirectDocStore.UlozDocStore(resp.IdDocStore, doc);
-                        if (docIsdoc != null && resp.IdDocStoreJaz > 0)
-                            Program.DirectDocStore.UlozDocStore(resp.IdDocStoreJaz, docIsdoc);
+                        if (docJaz != null && resp.IdDocStoreJaz > 0)
+                            Program.DirectDocStore.UlozDocStore(resp.IdDocStoreJaz, docJaz);
                         if (docXmlIsdoc != null && resp.IdDocStoreIsdoc > 0)
                             Program.DirectDocStore.UlozDocStore(resp.IdDocStoreIsdoc, docXmlIsdoc);
                         vraceni.PdfCz = null;

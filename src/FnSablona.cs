@@ -124,7 +124,6 @@ namespace WSDDProtocolHandler
                 wZn.Nacti(stazeniResp.Znacky);
                 wZn.Show(gui.Window);
             });
-            byte[] obrsouborOriginal = new byte[0];
          
              // vytvorit soubor na "lokalnim" disku
              string sablonydir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalraVel");
@@ -187,9 +186,9 @@ namespace WSDDProtocolHandler
                 wZn.Close();
             });
             
-             obrsouborOriginal = File.ReadAllBytes(souborsablony);
+             byte[] upravenaSablona = File.ReadAllBytes(souborsablony);
 
-             bool jeNezmenena = obrsouborOriginal.Length == stazeniResp.Dokument.Length  && File.GetLastWriteTime(souborsablony) == souborsablonyCAS;
+             bool jeNezmenena = upravenaSablona.Length == stazeniResp.Dokument.Length  && File.GetLastWriteTime(souborsablony) == souborsablonyCAS;
 
              Boolean chceUlozit = true; // implicitne ulozi
              if (jeNezmenena == false && !pars.PosledniVerze)
@@ -225,8 +224,8 @@ namespace WSDDProtocolHandler
                         wProgr.Show(gui.Window);
                     });
 
-                    byte[] bytes = Program.MaDirectDocStore ? null : obrsouborOriginal;
-                    string verziDokHash = Program.MaDirectDocStore ? VerzeDokHash.VratStringHash(obrsouborOriginal) : "";
+                    byte[] bytes = Program.MaDirectDocStore ? null : upravenaSablona;
+                    string verziDokHash = Program.MaDirectDocStore ? VerzeDokHash.VratStringHash(upravenaSablona) : "";
                     WSDDVraceniReq vraceniReq = new WSDDVraceniReq(
                         pars.Login,
                         pars.UdDaId,
@@ -264,7 +263,7 @@ namespace WSDDProtocolHandler
                         );
 
                         // pri primem pristupu do DocStore ulozime dokument rovnou do nej
-                        if (Program.MaDirectDocStore) Program.DirectDocStore.UlozDocStore(stazeniResp.IdDocStore, obrsouborOriginal);
+                        if (Program.MaDirectDocStore) Program.DirectDocStore.UlozDocStore(stazeniResp.IdDocStore, upravenaSablona);
                     }
                     catch (HttpComCanceledException)
                     {
@@ -324,7 +323,7 @@ namespace WSDDProtocolHandler
             }
             else
             {
-                 WSDDNezmenilResp dummy = new HttpCom().PostAndWait<WSDDNezmenilResp>(
+                 new HttpCom().PostAndWait<WSDDNezmenilResp>(
                      pars.Url,
                      new WSDDNezmenilReq(pars.Login, pars.UdDaId, verzedir)
                  );

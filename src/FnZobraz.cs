@@ -81,8 +81,6 @@ namespace WSDDProtocolHandler {
 				throw new ApplicationException(stazResp.Err);
 			}
 
-			int stahVerzeId = stazResp.VerzeId;
-
 			gui.Proved(() => {
 				wProgr.Hlaseni = StringExt.Fmt("Dokument {0} stažený.", pars.DocNamePrip);
 			});
@@ -104,13 +102,13 @@ namespace WSDDProtocolHandler {
 				throw new ApplicationException(StringExt.Fmt("Dokument {0} (udda:{1}) je spustitelný soubor, komunikátor ho neotevře.", pars.DocNamePrip, pars.UdDaId));
 			}
 			File.WriteAllBytes(naStahuCestaFile, stazResp.Dokument);
-			FileAttributes isrWriteable = File.GetAttributes(naStahuCestaFile);
-			isrWriteable |= FileAttributes.ReadOnly;
-			File.SetAttributes(naStahuCestaFile, isrWriteable);
+			FileAttributes atributy = File.GetAttributes(naStahuCestaFile);
+			atributy |= FileAttributes.ReadOnly;
+			File.SetAttributes(naStahuCestaFile, atributy);
 
 			HttpCom indikCom = new HttpCom();
 			WSDDStazenoReq indikReq = new WSDDStazenoReq(pars.Login, pars.UdDaId, naStahuCestaDir);
-			WSDDStazenoResp indikResp = indikCom.PostAndWait<WSDDStazenoResp>(pars.Url, indikReq);
+			indikCom.PostAndWait<WSDDStazenoResp>(pars.Url, indikReq);
 
 			gui.Proved(() => {
 				wProgr.Close();
@@ -122,14 +120,14 @@ namespace WSDDProtocolHandler {
 
 			using (Process p = Process.Start(sInfo)) {
 				HttpCom otevrCom = new HttpCom();
-				WSDDOtevrenoReq odevrReq = new WSDDOtevrenoReq(pars.Login, pars.UdDaId);
-				WSDDOtevrenoResp odevrResp = otevrCom.PostAndWait<WSDDOtevrenoResp>(pars.Url, odevrReq);
+				WSDDOtevrenoReq otevrReq = new WSDDOtevrenoReq(pars.Login, pars.UdDaId);
+				otevrCom.PostAndWait<WSDDOtevrenoResp>(pars.Url, otevrReq);
 
 				Thread.Sleep(3000);
-				isrWriteable = File.GetAttributes(naStahuCestaFile);
-				if ((isrWriteable & FileAttributes.ReadOnly) == FileAttributes.ReadOnly) {
-					isrWriteable = isrWriteable & ~FileAttributes.ReadOnly;
-					File.SetAttributes(naStahuCestaFile, isrWriteable);
+				atributy = File.GetAttributes(naStahuCestaFile);
+				if ((atributy & FileAttributes.ReadOnly) == FileAttributes.ReadOnly) {
+					atributy = atributy & ~FileAttributes.ReadOnly;
+					File.SetAttributes(naStahuCestaFile, atributy);
 				}
 
 				while (true) {
@@ -150,7 +148,7 @@ namespace WSDDProtocolHandler {
 
 			HttpCom zavrenoCom = new HttpCom();
 			WSDDZavrenoReq zavrenoReq = new WSDDZavrenoReq(pars.Login, pars.UdDaId, naStahuCestaDir, bylaZmena, chceUlozit);
-			WSDDZavrenoResp zavrenoResp = zavrenoCom.PostAndWait<WSDDZavrenoResp>(pars.Url, zavrenoReq);
+			zavrenoCom.PostAndWait<WSDDZavrenoResp>(pars.Url, zavrenoReq);
 
 
 			if (Directory.Exists(pathNaStazeni)) Directory.Delete(pathNaStazeni, true);

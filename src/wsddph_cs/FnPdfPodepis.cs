@@ -31,10 +31,10 @@ namespace WSDDProtocolHandler
 
             Config c = Config.Load();
             UsrConfig u = c.AUConfig();
-            string name = u.CertPdf;
+            string thumbprint = u.CertPdf;
             c.Save(); 
 
-          cert = wSetCertFa.NactiCert(name);
+          cert = wSetCertFa.NactiCert(thumbprint);
 
             if (cert != null && cert.NotAfter < DateTime.Today)
             {
@@ -145,8 +145,7 @@ namespace WSDDProtocolHandler
                 {
                     this.wProgr.Close();
                 });
-                var msg = stazeniResp.Err;
-                throw new ApplicationException(msg);
+                throw new ApplicationException(stazeniResp.Err);
             }
 
             gui.Proved(() =>
@@ -236,7 +235,7 @@ namespace WSDDProtocolHandler
                   this.wProgr.Show(this.gui.Window);
                 });
 
-                var vracenireq = new WSDDPodepsanoReq(pars.Login, pars.UdDaId, signedData, signedHash);
+                var vraceniReq = new WSDDPodepsanoReq(pars.Login, pars.UdDaId, signedData, signedHash);
                 var vraceniCom = new HttpCom();
                 vraceniCom.RequestBegin += () =>
                 {
@@ -258,10 +257,10 @@ namespace WSDDProtocolHandler
                     });
                 };
 
-                WSDDPodepsanoResp vracenire = null;
+                WSDDPodepsanoResp vraceniResp = null;
                 try
                 {
-                    vracenire = vraceniCom.PostAndWait<WSDDPodepsanoResp>(pars.Url, vracenireq);
+                    vraceniResp = vraceniCom.PostAndWait<WSDDPodepsanoResp>(pars.Url, vraceniReq);
                 }
                 catch (HttpComCanceledException)
                 {
@@ -289,13 +288,13 @@ namespace WSDDProtocolHandler
                     throw new ApplicationException("Při vracení podepsaného dokumentu {0} došlo k chybě.".Fmt(pars.Url), ex);
                 }
 
-                if (!string.IsNullOrEmpty(vracenire.Err))
+                if (!string.IsNullOrEmpty(vraceniResp.Err))
                 {
                     gui.Proved(() =>
                     {
                         this.wProgr.Close();
                     });
-                    throw new ApplicationException(vracenire.Err);
+                    throw new ApplicationException(vraceniResp.Err);
                 }
 
                 gui.Proved(() =>

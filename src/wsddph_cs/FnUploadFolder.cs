@@ -55,7 +55,7 @@ namespace WSDDProtocolHandler
       {
         var konecReq = new WsddUfKonecReq();
         konecReq.Login = login;
-        var kreseniRsp = PostAndWaitWithMsg<WsddUfKonecResp>(konecReq, $"Ukončuji nahrávání.", $"Ukončuji nahrávání.");
+        PostAndWaitWithMsg<WsddUfKonecResp>(konecReq, "Ukončuji nahrávání.", "Ukončuji nahrávání.");
       }
       else
       {
@@ -87,15 +87,15 @@ namespace WSDDProtocolHandler
             Zaradit(parentSlozka, slozky, soubory, tgt, jizVyreseno);
         }
 
-        var konecReq2 = new WsddUfKonecReq();
-        konecReq2.Login = login;
-        var konecRsp = PostAndWaitWithMsg<WsddUfKonecResp>(konecReq2, $"Ukončuji nahrávání.", $"Ukončuji nahrávání.");
+        var konecReq = new WsddUfKonecReq();
+        konecReq.Login = login;
+        PostAndWaitWithMsg<WsddUfKonecResp>(konecReq, "Ukončuji nahrávání.", "Ukončuji nahrávání.");
       }
     }
 
     private void Zaradit(string parentSlozka, List<WsddUfSeznamReq.Slozka> slozky, List<WsddUfSeznamReq.Soubor> soubory, FldrInfo tgt, List<CopyMoveIssue> jizVyreseno)
     {
-      int cnai = 1;
+      int poradi = 1;
       //z navratu brat poradi pro zarazovani
       foreach (var sl in slozky)
       {
@@ -105,7 +105,7 @@ namespace WSDDProtocolHandler
         req.Tgt = tgt;
         req.JizVyreseno = jizVyreseno.ToArray();
 
-        var msg = $"Aktualizuji složku {cnai} z {slozky.Count} ({sl.Nazev}).";
+        var msg = $"Aktualizuji složku {poradi} z {slozky.Count} ({sl.Nazev}).";
         var rsp = PostAndWaitWithMsg<WsddUfJedenResp>(req, msg, msg);
         if (rsp == null)
           return;
@@ -113,17 +113,14 @@ namespace WSDDProtocolHandler
         var konec = gui.ShowWhenError(rsp);
         if (konec) return;
 
-        cnai++;
+        poradi++;
       }
 
-      cnai = 1;
+      poradi = 1;
       foreach (var so in soubory)
       {
         var path = System.IO.Path.Combine(parentSlozka, so.Slozka, so.NazevPrip);
-        if (!System.IO.File.Exists(path))
-        {
-        }
-        else
+        if (System.IO.File.Exists(path))
         {
           var req = new WsddUfJedenReq();
           req.Login = login;
@@ -132,7 +129,7 @@ namespace WSDDProtocolHandler
           req.Tgt = tgt;
           req.JizVyreseno = jizVyreseno.ToArray();
 
-          var msg = $"Nahrávám dokument {cnai} z {soubory.Count} ({path}).";
+          var msg = $"Nahrávám dokument {poradi} z {soubory.Count} ({path}).";
           var rsp = PostAndWaitWithMsg<WsddUfJedenResp>(req, msg, msg);
           if (rsp == null)
             return;
@@ -140,7 +137,7 @@ namespace WSDDProtocolHandler
           var konec = gui.ShowWhenError(rsp);
           if (konec) return;
 
-          cnai++;
+          poradi++;
         }
       }
     }
@@ -167,7 +164,7 @@ namespace WSDDProtocolHandler
       return false;
     }
 
-        private TResp PostAndWaitWithMsg<TResp>(object req, string msgSend, string msgRecieve, bool sleep1000 = false)
+        private TResp PostAndWaitWithMsg<TResp>(object req, string msgSend, string msgReceive, bool sleep1000 = false)
         {
             var formProgr = new wProgress();
 
@@ -189,7 +186,7 @@ namespace WSDDProtocolHandler
             {
                 gui.Proved(() =>
                 {
-              formProgr.Hlaseni = msgRecieve;
+              formProgr.Hlaseni = msgReceive;
               formProgr.Progress = proc;
 
               if (formProgr.ChceZrusit)
