@@ -10,13 +10,13 @@ namespace WSDDProtocolHandler
         {
             this.connStr = connStr;
 
-            using (var open = new MySqlConnection(connStr))
+            using (var conn = new MySqlConnection(connStr))
             {
-                open.Open();
-                var Com = open.CreateCommand();
-                Com.CommandText = "SELECT COUNT(*) FROM DocStore";
-                var nCount = Com.ExecuteScalar();
-                open.Close();
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = "SELECT COUNT(*) FROM DocStore";
+                cmd.ExecuteScalar();
+                conn.Close();
             }
         }
 
@@ -25,15 +25,15 @@ namespace WSDDProtocolHandler
         /// </summary>
         public byte[] VratDocStore(int id)
         {
-            using (var open = new MySqlConnection(connStr))
+            using (var conn = new MySqlConnection(connStr))
             {
-                open.Open();
-                var Com = open.CreateCommand();
-                Com.CommandText = "SELECT Doc FROM DocStore WHERE Id = @Id";
-                Com.Parameters.AddWithValue("@Id", id);
-                var nCount = Com.ExecuteScalar();
-                open.Close();
-                return (nCount as byte[]);
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = "SELECT Doc FROM DocStore WHERE Id = @Id";
+                cmd.Parameters.AddWithValue("@Id", id);
+                var doc = cmd.ExecuteScalar();
+                conn.Close();
+                return (doc as byte[]);
             }
         }
 
@@ -42,15 +42,15 @@ namespace WSDDProtocolHandler
         /// </summary>
         public void UlozDocStore(int id, byte[] doc)
         {
-            using (var open = new MySqlConnection(connStr))
+            using (var conn = new MySqlConnection(connStr))
             {
-                open.Open();
-                var Com = open.CreateCommand();
-                Com.CommandText = "UPDATE DocStore SET Doc=@Doc WHERE Id = @Id";
-                Com.Parameters.AddWithValue("@Doc", doc);
-                Com.Parameters.AddWithValue("@Id", id);
-                Com.ExecuteNonQuery();
-                open.Close();
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = "UPDATE DocStore SET Doc=@Doc WHERE Id = @Id";
+                cmd.Parameters.AddWithValue("@Doc", doc);
+                cmd.Parameters.AddWithValue("@Id", id);
+                cmd.ExecuteNonQuery();
+                conn.Close();
             }
         }
     }

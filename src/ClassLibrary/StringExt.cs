@@ -54,10 +54,10 @@ namespace RalraVel {
         /// <param name="nadPet"></param>
         /// <returns></returns>
         public static string Cislovani(int c, string jedna, string doPeti, string nadPet) {
-            var x = c; // tvar se řídí celým číslem, ne poslední číslicí: 11 i 21 pozic
-            if (x == 0) return nadPet;
-            if (x == 1) return jedna;
-            if (x < 5) return doPeti;
+            // tvar se řídí celým číslem, ne poslední číslicí: 11 i 21 pozic
+            if (c == 0) return nadPet;
+            if (c == 1) return jedna;
+            if (c < 5) return doPeti;
             return nadPet;
         }
         /// <summary>

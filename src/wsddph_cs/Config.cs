@@ -35,11 +35,11 @@ namespace WSDDProtocolHandler
 
     public void Save()
     {
-      string dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-      dir = System.IO.Path.Combine(dir, "config.xml");
+      string cesta = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+      cesta = System.IO.Path.Combine(cesta, "config.xml");
 
       XmlSerializer ser = new XmlSerializer(typeof(Config));
-      using (var str = System.IO.File.Create(dir))
+      using (var str = System.IO.File.Create(cesta))
       {
         ser.Serialize(str, this);
       }
@@ -48,13 +48,13 @@ namespace WSDDProtocolHandler
     public static Config Load()
     {
       Config c;
-      string dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-      dir = System.IO.Path.Combine(dir, "config.xml");
+      string cesta = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+      cesta = System.IO.Path.Combine(cesta, "config.xml");
 
-      if (System.IO.File.Exists(dir))
+      if (System.IO.File.Exists(cesta))
       {
         XmlSerializer ser = new XmlSerializer(typeof(Config));
-        using (var str = System.IO.File.OpenRead(dir))
+        using (var str = System.IO.File.OpenRead(cesta))
         {
           c = ser.Deserialize(str) as Config;
         }

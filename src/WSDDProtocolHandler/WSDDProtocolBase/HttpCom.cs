@@ -254,7 +254,7 @@ namespace RalraVel.Tools
     private int Percent(int wholeSize, int doneSize)
     {
       if (wholeSize == 0) return 0;
-      var relative = ((double)doneSize / (double)wholeSize) * 100f;
+      var relative = ((double)doneSize / wholeSize) * 100;
       return (int)relative;
     }
 
