@@ -148,7 +148,7 @@ namespace RalraVel.Data
 		/// </summary>
 		public static string VratWsddUploadFldr(string urlScheme, string urlHost, int urlPort, string appPath, string login, string tgt)
 		{
-			var hostCesta = string.Format(string.Format("{0}://{1}:{2}{3}", urlScheme, urlHost, urlPort, appPath), urlScheme, urlHost, urlPort, appPath);
+			var hostCesta = string.Format("{0}://{1}:{2}{3}", urlScheme, urlHost, urlPort, appPath);
 
 			var ret= "wsdd:upload_fldr," + hostCesta + "," + login + "," + tgt;
 
