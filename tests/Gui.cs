@@ -92,15 +92,6 @@ namespace Tests
     /// <summary>Texty všech prvků okna (s položkami seznamů a stromů).</summary>
     public static string Texty(Form f)
     {
-      for (int pokus = 0; ; pokus++)
-      {
-        try { return TextyJednou(f); }
-        catch (NullReferenceException) when (pokus < 100) { Thread.Sleep(200); } // TextBox Mono čte text až po vykreslení (pod zátěží i několik sekund)
-      }
-    }
-
-    private static string TextyJednou(Form f)
-    {
       return Na(f, () => string.Join("\n", Prvky(f).SelectMany(c =>
         new[] { c.Text }
         .Concat(c is ListBox ? ((ListBox)c).Items.Cast<object>().Select(i => i.ToString()) : new string[0])
